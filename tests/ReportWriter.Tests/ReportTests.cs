@@ -1,0 +1,112 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace BelneLia.RensaVex.ReportWriter.Tests
+{
+    /// <summary>
+    /// Runs the stand-in program as a process on a case file and reads the report it writes.
+    /// </summary>
+    public class ReportTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory("report-").FullName;
+
+        private static readonly string Stars = new string('*', 84);
+        private static readonly string Dashes = new string('-', 84);
+
+        /// <summary>
+        /// Removes the test's working folder.
+        /// </summary>
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// Starts the program in the test's folder and returns report.txt with "\n" line ends, or
+        /// null when it wrote none.
+        /// </summary>
+        private string? Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ReportWriter.Host.dll"));
+            foreach (var arg in args)
+            {
+                start.ArgumentList.Add(arg);
+            }
+
+            using (var process = Process.Start(start)!)
+            {
+                Assert.True(process.WaitForExit(60000));
+            }
+
+            var report = Path.Combine(folder, "report.txt");
+            return File.Exists(report) ? File.ReadAllText(report).Replace("\r\n", "\n") : null;
+        }
+
+        private static string Sample => Path.Combine(AppContext.BaseDirectory, "case.xml");
+
+        [Fact]
+        public void SampleReportHasHeaderAndFluidPackage()
+        {
+            var report = Run(Sample, "report.txt");
+
+            Assert.StartsWith(Stars + "\n\n\t\t\t\tINPUT SUMMARY\n\n" + Stars + "\n\n\n", report);
+            Assert.Contains(
+                Dashes + "\nFLUID PACKAGE: Basis-1(Peng-Robinson)\n" + Dashes + "\n\n" +
+                "Property Package Type: PengRobinson\n" +
+                "Gas List: Methane /Ethane /Propane /Oxygen /Nitrogen /CarbonMonoxide /CarbonDioxide\n" +
+                "/Hydrogen /H2O /\n\n" +
+                "Reaction Set: Combustion Set \n\n" +
+                "   Reaction 'Rxn-1':\n" +
+                "      Reactants: Methane, Stoich Coeff -1 / Oxygen, Stoich Coeff -2 / \n\n" +
+                "      Basis Data: Basis = Molar Concn / Component = Methane / Phase = Vapour /\n" +
+                "BaseUnits = kgmole/m3 / RateUnits = kgmole/m3-s / \n\n" +
+                "      Kinetic Coefficients: Fwd Freq Factor = 1.5e+06 / Fwd Activation Energy =\n" +
+                "8.4e+04 / \n\n" +
+                "   Reaction 'Rxn-2':\n" +
+                "      Reactants: CarbonMonoxide, Stoich Coeff -2 / \n\n" +
+                "      Basis Data: Component = CarbonMonoxide / \n\n" +
+                "      Fractional Approach: Fractional Coeff C0 = 40 / Fractional Coeff C1 = 0.5 / \n\n" +
+                "   Reaction 'Rxn-3':\n" + Dashes + "\nFLOWSHEET: ",
+                report);
+        }
+
+        [Fact]
+        public void WideSwitchWidensLinesTo132()
+        {
+            var report = Run(Sample, "report.txt", "/wide");
+
+            Assert.StartsWith(new string('*', 132) + "\n", report);
+            Assert.Contains("\n" + new string('-', 132) + "\nFLUID PACKAGE: ", report);
+            Assert.Contains("\nGas List: Methane /Ethane /Propane /Oxygen /Nitrogen /CarbonMonoxide /CarbonDioxide /Hydrogen /H2O /\n", report);
+        }
+
+        [Fact]
+        public void FewerThanTwoArgumentsWriteNoReport()
+        {
+            File.Copy(Sample, Path.Combine(folder, "case.xml"));
+
+            Assert.Null(Run("case.xml"));
+            Assert.Equal(new[] { Path.Combine(folder, "case.xml") }, Directory.GetFiles(folder));
+        }
+
+        [Fact]
+        public void FlowSheetsListObjectsInOrderThenSubflowsheets()
+        {
+            var report = Run(Sample, "report.txt")!;
+
+            Assert.EndsWith(
+                Dashes + "\nFLOWSHEET: Case\n" + Dashes + "\n\n\n" +
+                "Fluid Package: Basis-1\n\n" +
+                "MaterialStream: Feed\n   Temperature = 25 / Pressure = 101.3 / MolarFlow = 100 / \n\n" +
+                "ConversionReactor: CRV-100\n   ReactionSet = Combustion Set / Volume = 12 / \n\n" +
+                "MaterialStream: Product\n   Temperature = 850 / \n\n" +
+                Dashes + "\nFLOWSHEET: Cooling (OWNER: TPL1)\n" + Dashes + "\n\n\n" +
+                "Fluid Package: Basis-1\n\n" +
+                "Cooler: E-100\n   Duty = 3.2e+05 / \n\n",
+                report);
+        }
+    }
+}

@@ -214,10 +214,9 @@ namespace BelneLia.RensaVex.ReportWriter
                                         string tag = objectReader.ReadInnerXml();
                                         if (flowsheetobjects.ContainsKey(tag))
                                         {
-                                            // The first repeated tag stops the whole scan, so
-                                            // later objects are never stored and only the first
-                                            // occurrence of a tag is kept.
-                                            break;
+                                            // A repeated tag is skipped and the scan goes on, so
+                                            // only the first occurrence of a tag is kept.
+                                            continue;
                                         }
                                         flowsheetobjects.Add(tag, xml);
                                     }
@@ -336,9 +335,9 @@ namespace BelneLia.RensaVex.ReportWriter
                         // since we don't want to break in the middle of the word we allow the last character
                         // to be added beyond the width
                         line.Append(list[i]);
-                        // This sets index rather than adding to it, and the +1 steps over the
-                        // separator that follows the word.
-                        index = list[i].Length + 1;
+                        // The word fills the line, so the next word breaks onto a new line.
+                        index += list[i].Length;
+                        counted = list[i].Length;
                         continue;
                     }
 

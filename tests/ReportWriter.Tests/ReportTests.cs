@@ -45,6 +45,15 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
             return File.Exists(report) ? File.ReadAllText(report).Replace("\r\n", "\n") : null;
         }
 
+        /// <summary>
+        /// Writes a case file of the test's own and returns the report of it.
+        /// </summary>
+        private string? RunCase(string caseXml)
+        {
+            File.WriteAllText(Path.Combine(folder, "case.xml"), caseXml);
+            return Run("case.xml", "report.txt");
+        }
+
         private static string Sample => Path.Combine(AppContext.BaseDirectory, "case.xml");
 
         [Fact]
@@ -107,6 +116,40 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
                 "Fluid Package: Basis-1\n\n" +
                 "Cooler: E-100\n   Duty = 3.2e+05 / \n\n",
                 report);
+        }
+
+        [Fact]
+        public void RepeatedTagKeepsFirstObjectAndLaterOnes()
+        {
+            var report = RunCase(
+                "<CaseDefinition><FlowSheetObjects>" +
+                "<MaterialStream><TaggedName>Feed</TaggedName><MolarFlow><Value>1</Value></MolarFlow></MaterialStream>" +
+                "<MaterialStream><TaggedName>Feed</TaggedName><MolarFlow><Value>2</Value></MolarFlow></MaterialStream>" +
+                "<Cooler><TaggedName>E-100</TaggedName></Cooler>" +
+                "</FlowSheetObjects><FlowSheets><FlowSheet><TaggedName>Case</TaggedName><Objects>" +
+                "<Object><TaggedName>Feed</TaggedName></Object><Object><TaggedName>E-100</TaggedName></Object>" +
+                "</Objects></FlowSheet></FlowSheets></CaseDefinition>");
+
+            Assert.EndsWith("\nMaterialStream: Feed\n   MolarFlow = 1 / \n\nCooler: E-100\n\n", report);
+        }
+
+        [Fact]
+        public void WordLongerThanWidthStandsAloneOnItsLine()
+        {
+            var longName = new string('X', 90);
+            var components = "";
+            foreach (var name in new[] { "Methane", "CarbonDioxide", longName, "H2O" })
+            {
+                components += "<Component><ComponentName><Value>" + name + "</Value></ComponentName></Component>";
+            }
+
+            var report = RunCase(
+                "<CaseDefinition><Basis><ComponentLists><ComponentList><ComponentListName><Value>List</Value></ComponentListName>" +
+                "<Components>" + components + "</Components></ComponentList></ComponentLists>" +
+                "<FluidPackages><FluidPackage><ComponentList><Value>List</Value></ComponentList></FluidPackage></FluidPackages>" +
+                "</Basis></CaseDefinition>");
+
+            Assert.Contains("\nList: Methane /CarbonDioxide\n/" + longName + "\n/H2O /\n", report);
         }
     }
 }

@@ -48,13 +48,17 @@ namespace BelneLia.RensaVex.ReportWriter
                 }
             }
 
+            // stays 0 unless writing the report fails
+            int exitCode = 0;
+
             // With fewer than two user arguments, nothing is read or written and the app just
             // shuts down.
             if (args.Count() > 2)
             {
                 // Any exception, including a duplicate name passed to Dictionary.Add, ends the
                 // whole run at that point. Whatever was already written stays in the output file,
-                // because the using block still disposes the writer.
+                // because the using block still disposes the writer; the message goes to standard
+                // error and the app exits with code 1.
                 try
                 {
                     // we need the aspen style sheet
@@ -244,11 +248,14 @@ namespace BelneLia.RensaVex.ReportWriter
                 }
                 catch (Exception exc)
                 {
+                    // tell the user why the report stopped short
+                    Console.Error.WriteLine(exc.Message);
+                    exitCode = 1;
                 }
             }
 
             // close the app
-            Shutdown(0);
+            Shutdown(exitCode);
         }
 
         /// <summary>

@@ -23,10 +23,12 @@ namespace System.Windows
         }
 
         /// <summary>
-        /// Nothing is left running to stop: the run ends when OnStartup returns.
+        /// Sets the process's exit code; nothing is left running to stop: the run ends when
+        /// OnStartup returns.
         /// </summary>
         public void Shutdown(int exitCode)
         {
+            Environment.ExitCode = exitCode;
         }
     }
 

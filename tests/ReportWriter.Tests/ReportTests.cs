@@ -15,6 +15,9 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
         private static readonly string Stars = new string('*', 84);
         private static readonly string Dashes = new string('-', 84);
 
+        private int exitCode;
+        private string error = "";
+
         /// <summary>
         /// Removes the test's working folder.
         /// </summary>
@@ -24,12 +27,12 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
         }
 
         /// <summary>
-        /// Starts the program in the test's folder and returns report.txt with "\n" line ends, or
-        /// null when it wrote none.
+        /// Starts the program in the test's folder, keeps its exit code and standard error, and
+        /// returns report.txt with "\n" line ends, or null when it wrote none.
         /// </summary>
         private string? Run(params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder };
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardError = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ReportWriter.Host.dll"));
             foreach (var arg in args)
             {
@@ -38,7 +41,9 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
 
             using (var process = Process.Start(start)!)
             {
+                error = process.StandardError.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
+                exitCode = process.ExitCode;
             }
 
             var report = Path.Combine(folder, "report.txt");
@@ -61,6 +66,7 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
         {
             var report = Run(Sample, "report.txt");
 
+            Assert.Equal(0, exitCode);
             Assert.StartsWith(Stars + "\n\n\t\t\t\tINPUT SUMMARY\n\n" + Stars + "\n\n\n", report);
             Assert.Contains(
                 Dashes + "\nFLUID PACKAGE: Basis-1(Peng-Robinson)\n" + Dashes + "\n\n" +
@@ -116,6 +122,16 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
                 "Fluid Package: Basis-1\n\n" +
                 "Cooler: E-100\n   Duty = 3.2e+05 / \n\n",
                 report);
+        }
+
+        [Fact]
+        public void FailedReadIsReportedWithExitCode1()
+        {
+            var report = RunCase("<CaseDefinition><Basis>");
+
+            Assert.Equal(1, exitCode);
+            Assert.NotEqual("", error.Trim());
+            Assert.StartsWith(Stars, report);
         }
 
         [Fact]

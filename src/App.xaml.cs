@@ -408,9 +408,14 @@ namespace BelneLia.RensaVex.ReportWriter
                     // normal break
                     line.Append("\r\n");
                     // A space at a break point is dropped, so the new line does not begin with it.
-                    // Tabs are kept.
+                    // A tab is kept and starts the new line.
                     if (rawLine[index] == ' ')
                     {
+                        ++index;
+                    }
+                    else if (rawLine[index] == '\t')
+                    {
+                        line.Append('\t');
                         ++index;
                     }
 

@@ -153,19 +153,37 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
         public void WordLongerThanWidthStandsAloneOnItsLine()
         {
             var longName = new string('X', 90);
+
+            Assert.Contains(
+                "\nList: Methane /CarbonDioxide\n/" + longName + "\n/H2O /\n",
+                RunComponentList("Methane", "CarbonDioxide", longName, "H2O"));
+        }
+
+        [Fact]
+        public void TabAtBreakStartsTheNextLine()
+        {
+            var longName = new string('X', 67);
+
+            Assert.Contains("\nList: " + longName + " /Heavy\n\tOils /Water /\n", RunComponentList(longName, "Heavy\tOils", "Water"));
+        }
+
+        /// <summary>
+        /// Returns the report of a case whose one fluid package uses a component list "List" of
+        /// the given component names.
+        /// </summary>
+        private string? RunComponentList(params string[] names)
+        {
             var components = "";
-            foreach (var name in new[] { "Methane", "CarbonDioxide", longName, "H2O" })
+            foreach (var name in names)
             {
                 components += "<Component><ComponentName><Value>" + name + "</Value></ComponentName></Component>";
             }
 
-            var report = RunCase(
+            return RunCase(
                 "<CaseDefinition><Basis><ComponentLists><ComponentList><ComponentListName><Value>List</Value></ComponentListName>" +
                 "<Components>" + components + "</Components></ComponentList></ComponentLists>" +
                 "<FluidPackages><FluidPackage><ComponentList><Value>List</Value></ComponentList></FluidPackage></FluidPackages>" +
                 "</Basis></CaseDefinition>");
-
-            Assert.Contains("\nList: Methane /CarbonDioxide\n/" + longName + "\n/H2O /\n", report);
         }
     }
 }

@@ -94,9 +94,10 @@ namespace BelneLia.RensaVex.ReportWriter
                                 doc.LoadXml(caseReader.ReadOuterXml());
                                 LoadComponentList(doc);
                                 // ReadOuterXml has already left the reader on the node after the
-                                // list just read. ReadToNextSibling then moves on from there to
-                                // the next ComponentList at the same level.
-                                while (caseReader.ReadToNextSibling("ComponentList"))
+                                // list just read. When that is the next list it is taken as it is,
+                                // otherwise ReadToNextSibling moves on to the next ComponentList
+                                // at the same level. The loops below do the same.
+                                while ((caseReader.NodeType == XmlNodeType.Element && caseReader.Name == "ComponentList") || caseReader.ReadToNextSibling("ComponentList"))
                                 {
                                     doc = new XmlDocument();
                                     doc.LoadXml(caseReader.ReadOuterXml());
@@ -122,7 +123,7 @@ namespace BelneLia.RensaVex.ReportWriter
                                         XmlDocument doc = new XmlDocument();
                                         doc.LoadXml(caseReader.ReadOuterXml());
                                         LoadReactionSet(doc);
-                                        while (caseReader.ReadToNextSibling("ReactionSet"))
+                                        while ((caseReader.NodeType == XmlNodeType.Element && caseReader.Name == "ReactionSet") || caseReader.ReadToNextSibling("ReactionSet"))
                                         {
                                             doc = new XmlDocument();
                                             doc.LoadXml(caseReader.ReadOuterXml());
@@ -148,7 +149,7 @@ namespace BelneLia.RensaVex.ReportWriter
                                         XmlDocument doc = new XmlDocument();
                                         doc.LoadXml(caseReader.ReadOuterXml());
                                         LoadReaction(doc);
-                                        while (caseReader.ReadToNextSibling("Reaction"))
+                                        while ((caseReader.NodeType == XmlNodeType.Element && caseReader.Name == "Reaction") || caseReader.ReadToNextSibling("Reaction"))
                                         {
                                             doc = new XmlDocument();
                                             doc.LoadXml(caseReader.ReadOuterXml());
@@ -173,7 +174,7 @@ namespace BelneLia.RensaVex.ReportWriter
                                 XmlDocument doc = new XmlDocument();
                                 doc.LoadXml(caseReader.ReadOuterXml());
                                 WritePropertyPackage(doc);
-                                while (caseReader.ReadToNextSibling("FluidPackage"))
+                                while ((caseReader.NodeType == XmlNodeType.Element && caseReader.Name == "FluidPackage") || caseReader.ReadToNextSibling("FluidPackage"))
                                 {
                                     // The same XmlDocument is reused here. LoadXml replaces its
                                     // content, which works because WritePropertyPackage keeps no

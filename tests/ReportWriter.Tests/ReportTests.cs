@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BelneLia.RensaVex.ReportWriter.Tests
@@ -122,6 +123,14 @@ namespace BelneLia.RensaVex.ReportWriter.Tests
                 "Fluid Package: Basis-1\n\n" +
                 "Cooler: E-100\n   Duty = 3.2e+05 / \n\n",
                 report);
+        }
+
+        [Fact]
+        public void CaseFileWithoutIndentationGivesTheSameReport()
+        {
+            var expected = Run(Sample, "report.txt");
+
+            Assert.Equal(expected, RunCase(Regex.Replace(File.ReadAllText(Sample), @">\s+<", "><")));
         }
 
         [Fact]

@@ -265,8 +265,7 @@ namespace BelneLia.RensaVex.ReportWriter
         /// </summary>
         private void WriteHeader()
         {
-            string startstring = "";
-            startstring = startstring.PadLeft(linewidth, '*');
+            string startstring = "".PadLeft(linewidth, '*');
             output.WriteLine(startstring);
             output.WriteLine();
             output.WriteLine("\t\t\t\tINPUT SUMMARY");
@@ -488,8 +487,7 @@ namespace BelneLia.RensaVex.ReportWriter
         private void WritePropertyPackage(XmlDocument fpDoc)
         {
             // The dash separator is linewidth characters long, matching the header.
-            string seperator = "";
-            seperator = seperator.PadLeft(linewidth, '-');
+            string seperator = "".PadLeft(linewidth, '-');
 
             var root = fpDoc.DocumentElement;
 
@@ -730,8 +728,7 @@ namespace BelneLia.RensaVex.ReportWriter
         /// </summary>
         private void WriteFlowSheet(XmlNode root)
         {
-            string seperator = "";
-            seperator = seperator.PadLeft(linewidth, '-');
+            string seperator = "".PadLeft(linewidth, '-');
             output.WriteLine(seperator);
 
             // Reads only direct children of this flowsheet element, not elements inside nested
